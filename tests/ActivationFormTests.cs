@@ -182,16 +182,16 @@ namespace DalveBex.Tests {
 
         [Fact]
         public void InstallCopiesTheExecutableAndLeavesTheShortcutOnTheDesktop() {
-            string stubs = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(stubs, "stubs"))) {
-                stubs = Path.GetDirectoryName(stubs);
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs"))) {
+                root = Path.GetDirectoryName(root);
             }
             string exe = Path.Combine(Program.AppDataDir, "DalveBex.exe");
             string shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ZaltaRio POS.lnk");
             File.Delete(exe);
             File.Delete(shortcut);
 
-            Assert.Equal("Installed", ClickInstall(Path.Combine(stubs, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH")));
+            Assert.Equal("Installed", ClickInstall(Path.Combine(root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH")));
             Assert.Equal(File.ReadAllBytes(Process.GetCurrentProcess().MainModule.FileName), File.ReadAllBytes(exe));
             string[] lines = File.ReadAllLines(shortcut);
             Assert.Contains("TargetPath=" + exe, lines);
