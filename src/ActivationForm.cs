@@ -187,8 +187,14 @@ namespace DalveBex {
                     CreateNoWindow = true,
                     UseShellExecute = false
                 };
-                System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi);
-                p.WaitForExit();
+                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi)) {
+                    p.WaitForExit();
+                    // A non-zero exit means PowerShell did not save the shortcut, so the catch
+                    // below reports it instead of the success box.
+                    if (p.ExitCode != 0) {
+                        throw new Exception("PowerShell exited with code " + p.ExitCode + ".");
+                    }
+                }
                 MessageBox.Show("Desktop Shortcut 'ZaltaRio POS' created successfully!\nInstalled to: " + destExe, "Installed", MessageBoxButtons.OK, MessageBoxIcon.Information);
             } catch (Exception ex) {
                 MessageBox.Show("Shortcut error: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
