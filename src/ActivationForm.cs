@@ -253,21 +253,21 @@ namespace DalveBex {
                         // A "user" value that is not a JSON object, or a missing "email" or
                         // "license_key" field, throws here. The catch then reports it, and nothing
                         // has been saved yet.
-                        Dictionary<string, object> u = (Dictionary<string, object>)resObj["user"];
-                        Dictionary<string, object> sub = (u.ContainsKey("subscription") ? (Dictionary<string, object>)u["subscription"] : null);
-                        string expiryD = (sub != null && sub.ContainsKey("expiryDate") ? Convert.ToString(sub["expiryDate"]) : "");
+                        Dictionary<string, object> user = (Dictionary<string, object>)resObj["user"];
+                        Dictionary<string, object> sub = (user.ContainsKey("subscription") ? (Dictionary<string, object>)user["subscription"] : null);
+                        string expiryDate = (sub != null && sub.ContainsKey("expiryDate") ? Convert.ToString(sub["expiryDate"]) : "");
 
                         Dictionary<string, object> localMeta = new Dictionary<string, object> {};
-                        localMeta["email"] = u["email"];
-                        localMeta["name"] = u.ContainsKey("name") ? u["name"] : "";
-                        localMeta["shop_name"] = u.ContainsKey("shopName") ? u["shopName"] : "";
-                        localMeta["license_key"] = u["license_key"];
+                        localMeta["email"] = user["email"];
+                        localMeta["name"] = user.ContainsKey("name") ? user["name"] : "";
+                        localMeta["shop_name"] = user.ContainsKey("shopName") ? user["shopName"] : "";
+                        localMeta["license_key"] = user["license_key"];
                         localMeta["machine_id"] = _machineId;
-                        localMeta["expiry_date"] = expiryD;
+                        localMeta["expiry_date"] = expiryDate;
                         // When the service omits these, the defaults are one device and an empty
                         // bound-device list.
-                        localMeta["max_devices"] = u.ContainsKey("max_devices") ? u["max_devices"] : 1;
-                        localMeta["bound_devices"] = u.ContainsKey("bound_devices") ? u["bound_devices"] : new object[0];
+                        localMeta["max_devices"] = user.ContainsKey("max_devices") ? user["max_devices"] : 1;
+                        localMeta["bound_devices"] = user.ContainsKey("bound_devices") ? user["bound_devices"] : new object[0];
                         localMeta["subscription"] = sub;
 
                         // The licence is saved before the data file. If that write throws, the
@@ -277,10 +277,10 @@ namespace DalveBex {
 
                         // The local data file is only overwritten when the response carries
                         // non-null data. Otherwise any existing file is left untouched.
-                        if (u.ContainsKey("data") && u["data"] != null) {
+                        if (user.ContainsKey("data") && user["data"] != null) {
                             Dictionary<string, object> cloudData = new Dictionary<string, object> {};
-                            cloudData["email"] = u["email"];
-                            cloudData["data"] = u["data"];
+                            cloudData["email"] = user["email"];
+                            cloudData["data"] = user["data"];
                             cloudData["subscription"] = sub;
                             System.IO.File.WriteAllText(Program.DataFilePath, ser.Serialize(cloudData), System.Text.Encoding.UTF8);
                         }
