@@ -257,7 +257,7 @@ namespace DalveBex {
                         Dictionary<string, object> sub = (user.ContainsKey("subscription") ? (Dictionary<string, object>)user["subscription"] : null);
                         string expiryDate = (sub != null && sub.ContainsKey("expiryDate") ? Convert.ToString(sub["expiryDate"]) : "");
 
-                        Dictionary<string, object> localMeta = new Dictionary<string, object> {};
+                        Dictionary<string, object> localMeta = new Dictionary<string, object>();
                         localMeta["email"] = user["email"];
                         localMeta["name"] = user.ContainsKey("name") ? user["name"] : "";
                         localMeta["shop_name"] = user.ContainsKey("shopName") ? user["shopName"] : "";
@@ -278,7 +278,7 @@ namespace DalveBex {
                         // The local data file is only overwritten when the response carries
                         // non-null data. Otherwise any existing file is left untouched.
                         if (user.ContainsKey("data") && user["data"] != null) {
-                            Dictionary<string, object> cloudData = new Dictionary<string, object> {};
+                            Dictionary<string, object> cloudData = new Dictionary<string, object>();
                             cloudData["email"] = user["email"];
                             cloudData["data"] = user["data"];
                             cloudData["subscription"] = sub;
